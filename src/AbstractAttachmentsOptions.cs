@@ -1,0 +1,6 @@
+namespace Talrenia.Attachments.Common.Helpers
+{
+    public class AbstractAttachmentsOptions
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Talrenia.Common.Models
+{
+    public class UploadResult<TKey>
+    {
+        public TKey IDAttachment { get; set; }
+    }
+}
