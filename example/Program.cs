@@ -15,11 +15,7 @@ var attachments = new AzureFileShareAttachments<int>(new InMemoryAttachmentsDbCo
 foreach (string path in args)
 {
     byte[] bytes = File.ReadAllBytes(path);
-    int id;
-    using (FileStream stream = File.OpenRead(path))
-    {
-        id = (await attachments.UploadAsync(stream, Path.GetFileName(path), "uploads")).IDAttachment;
-    }
+    int id = (await attachments.UploadAsync(new MemoryStream(bytes), Path.GetFileName(path), "uploads")).IDAttachment;
     Console.WriteLine($"{path}: uploaded {bytes.Length} bytes as attachment {id}");
 
     var downloaded = new MemoryStream();
