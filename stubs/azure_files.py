@@ -42,10 +42,8 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         path, query, _ = self.route()
         restype = query.get("restype", [""])[0]
-        if restype == "share":
-            return self.reply(200) if os.path.isdir(path) else self.reply(404, "ShareNotFound")
-        if restype == "directory":
-            return self.reply(200) if os.path.isdir(path) else self.reply(404, "ResourceNotFound")
+        if restype:
+            return self.reply(200) if os.path.isdir(path) else self.reply(404, "ShareNotFound" if restype == "share" else "ResourceNotFound")
         if not os.path.isfile(path):
             return self.reply(404, "ResourceNotFound")
         with open(path, "rb") as f:
