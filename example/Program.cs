@@ -15,15 +15,16 @@ var attachments = new AzureFileShareAttachments<int>(new InMemoryAttachmentsDbCo
 foreach (string path in args)
 {
     byte[] bytes = File.ReadAllBytes(path);
-    int id = (await attachments.UploadAsync(new MemoryStream(bytes), Path.GetFileName(path), "uploads")).IDAttachment;
+    string name = Path.GetFileName(path);
+    int id = (await attachments.UploadAsync(new MemoryStream(bytes), name, "uploads")).IDAttachment;
     Console.WriteLine($"{path}: uploaded {bytes.Length} bytes as attachment {id}");
 
     var downloaded = new MemoryStream();
     await (await attachments.DownloadStreamingAsync(id, false)).CopyToAsync(downloaded);
     Console.WriteLine($"  downloaded {downloaded.Length} bytes, {(downloaded.ToArray().SequenceEqual(bytes) ? "same bytes" : "BYTES DIFFER")}");
 
-    int copyID = (await attachments.CopyAsync(id, "copy-of-" + Path.GetFileName(path), "copies")).IDAttachment;
-    Console.WriteLine($"  copied to copies/copy-of-{Path.GetFileName(path)} as attachment {copyID}");
+    int copyID = (await attachments.CopyAsync(id, "copy-of-" + name, "copies")).IDAttachment;
+    Console.WriteLine($"  copied to copies/copy-of-{name} as attachment {copyID}");
 
     await attachments.DeleteAsync(id);
     var placeholder = new MemoryStream();
