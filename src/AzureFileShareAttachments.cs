@@ -33,8 +33,8 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
         }
         public override async Task<UploadResult<TKey>> CopyAsync(TKey IDAttachmentSource, string DestinationFileName, string DestinationSubdirectory)
         {
-            var originAttachment = db.Attachment.Find(IDAttachmentSource);
-            ShareDirectoryClient orgDir = await GetDirectoryClientAsync(originAttachment.Directory, false);
+            var originAttachment = db.Attachment.Find(IDAttachmentSource) ?? throw new KeyNotFoundException();
+            ShareDirectoryClient orgDir = await GetDirectoryClientAsync(originAttachment.Directory, false) ?? throw new FileNotFoundException();
             ShareDirectoryClient destinationDir = await GetDirectoryClientAsync(DestinationSubdirectory, true);
             ShareFileClient origFile = orgDir.GetFileClient(originAttachment.FileName);
             ShareFileClient fileDestination = destinationDir.GetFileClient(DestinationFileName);
@@ -78,21 +78,23 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
             try
             {
                 // The record is removed and saved before the file is deleted. If the file deletion
-                // then fails, the error is only logged and the file stays in the share with no
-                // row.
-                var attachment = await db.Attachment.FindAsync(IDAttachment);
+                // then fails, the error is logged and thrown, and the file stays in the share with
+                // no row.
+                var attachment = await db.Attachment.FindAsync(IDAttachment) ?? throw new KeyNotFoundException();
                 db.Attachment.Remove(attachment);
                 await db.SaveChangesAsync();
                 
                 var directory = await GetDirectoryClientAsync(attachment.Directory, false);
-                var file = directory.GetFileClient(attachment.FileName);
+                var file = directory?.GetFileClient(attachment.FileName);
 
                 // DeleteIfExists does not fail when the file is already gone.
-                await file.DeleteIfExistsAsync();
+                if (file != null)
+                    await file.DeleteIfExistsAsync();
             }
             catch (Exception ex)
             {
                 Logger.LogError(ex);
+                throw;
             }
         }
         /// <summary>
@@ -105,11 +107,10 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
         {
             try
             {
-                var attachment = await db.Attachment.FindAsync(IDAttachment);
+                var attachment = await db.Attachment.FindAsync(IDAttachment) ?? throw new KeyNotFoundException();
 
-                // CreateDirectory is true here, so a download of a missing directory creates empty
-                // folders before reporting the file as absent.
-                ShareDirectoryClient direCli = await GetDirectoryClientAsync(attachment.Directory, true);
+                // A missing directory is reported as a missing file, and no folder is created.
+                ShareDirectoryClient direCli = await GetDirectoryClientAsync(attachment.Directory, false) ?? throw new FileNotFoundException();
                 ShareFileClient fileClient = direCli.GetFileClient(attachment.FileName);
 
                 if (await fileClient.ExistsAsync())
@@ -149,8 +150,7 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
 
                 ShareDirectoryClient currentDir = null;
 
-                // If the share does not exist, currentDir stays null and null is returned. Callers
-                // then dereference it without a check.
+                // If the share does not exist, currentDir stays null and null is returned.
                 if (await share.ExistsAsync())
                 {
                     currentDir = share.GetRootDirectoryClient();
@@ -181,7 +181,7 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
             catch (Exception ex)
             {
                 Logger.LogError(ex);
-                return null;
+                throw;
             }
         }
         
@@ -197,7 +197,7 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
         {
             try
             {
-                ShareDirectoryClient subDir = await GetDirectoryClientAsync(Subdirectory, true);
+                ShareDirectoryClient subDir = await GetDirectoryClientAsync(Subdirectory, true) ?? throw new DirectoryNotFoundException(ShareName);
 
                 // Get a valid windows file name
                 //https://stackoverflow.com/questions/309485/c-sharp-sanitize-file-name

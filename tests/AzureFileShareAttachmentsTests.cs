@@ -114,13 +114,13 @@ namespace Tests
                 Assert.Equal(png, Read(await Attachments.DownloadStreamingAsync(missing, true))[..4]);
             }
             await Assert.ThrowsAsync<FileNotFoundException>(() => Attachments.DownloadStreamingAsync(id, false));
-            await Assert.ThrowsAsync<NullReferenceException>(() => Attachments.DownloadStreamingAsync(999, false));
+            await Assert.ThrowsAsync<KeyNotFoundException>(() => Attachments.DownloadStreamingAsync(999, false));
         }
 
         [Fact]
-        public async Task DeleteOfUnknownIDLogsWithoutThrowing()
+        public async Task DeleteOfUnknownIDLogsAndThrows()
         {
-            await Attachments.DeleteAsync(999);
+            await Assert.ThrowsAsync<KeyNotFoundException>(() => Attachments.DeleteAsync(999));
 
             Assert.Single(Errors);
         }
