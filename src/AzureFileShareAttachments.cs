@@ -39,7 +39,7 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
             ShareFileClient origFile = orgDir.GetFileClient(originAttachment.FileName);
             ShareFileClient fileDestination = destinationDir.GetFileClient(DestinationFileName);
 
-            Response<ShareFileCopyInfo> fileCopyResult = await fileDestination.StartCopyAsync(origFile.Uri);
+            await fileDestination.StartCopyAsync(origFile.Uri);
 
             ShareFileProperties destinationProperties;
             // The destination properties are polled once a second until the copy reports Success.
