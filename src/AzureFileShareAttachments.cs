@@ -115,8 +115,7 @@ namespace Talrenia.Attachments.Storage.AzureFileShare
 
                 if (await fileClient.ExistsAsync())
                 {
-                    var d = await fileClient.DownloadAsync();
-                    return d.Value.Content;
+                    return (await fileClient.DownloadAsync()).Value.Content;
                 }
                 // A missing file goes through the same catch as other errors, so ShowPlaceholder
                 // also covers it.
